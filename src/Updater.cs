@@ -150,7 +150,7 @@ namespace EltaVik
                 string tmpDir = Path.Combine(_cfg.LauncherDir, "patch_tmp");
                 Directory.CreateDirectory(tmpDir);
                 string tmpRoot = Path.GetFullPath(tmpDir);
-                if (!tmpRoot.EndsWith("\\")) tmpRoot += "\\";
+                if (!tmpRoot.EndsWith(Path.DirectorySeparatorChar.ToString())) tmpRoot += Path.DirectorySeparatorChar;
                 int total = pending.Count;
 
                 for (int i = 0; i < total; i++)
@@ -358,7 +358,7 @@ namespace EltaVik
             }
 
             string root = Path.GetFullPath(destDir);
-            if (!root.EndsWith("\\")) root += "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString())) root += Path.DirectorySeparatorChar;
             int written = 0, failed = 0, total = 0;
             string firstBad = "", firstReason = "";
             List<string> badNames = new List<string>();
@@ -368,7 +368,7 @@ namespace EltaVik
                 total = archive.Entries.Count;
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    string name = entry.FullName.Replace('/', '\\').TrimStart('\\');
+                    string name = entry.FullName.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
                     if (name.Length == 0 || name.EndsWith("\\") || entry.Name.Length == 0) continue;
 
                     string target = Path.GetFullPath(Path.Combine(root, name));
