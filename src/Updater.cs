@@ -286,12 +286,8 @@ namespace EltaVik
 
         private void WriteLocalVersion(int version)
         {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(_cfg.VersionFilePath));
-                File.WriteAllText(_cfg.VersionFilePath, version.ToString(System.Globalization.CultureInfo.InvariantCulture), new UTF8Encoding(false));
-            }
-            catch { }
+            Directory.CreateDirectory(Path.GetDirectoryName(_cfg.VersionFilePath));
+            File.WriteAllText(_cfg.VersionFilePath, version.ToString(System.Globalization.CultureInfo.InvariantCulture), new UTF8Encoding(false));
         }
 
         // ---------- 下載 ----------
