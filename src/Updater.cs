@@ -357,7 +357,6 @@ namespace EltaVik
             if (!root.EndsWith(Path.DirectorySeparatorChar.ToString())) root += Path.DirectorySeparatorChar;
             int written = 0, failed = 0, total = 0;
             string firstBad = "", firstReason = "";
-            List<string> badNames = new List<string>();
 
             using (ZipArchive archive = ZipFile.Open(zipPath, ZipArchiveMode.Read, encoding))
             {
@@ -384,7 +383,6 @@ namespace EltaVik
                     catch (Exception ex)
                     {
                         failed++;
-                        if (badNames.Count < 3) badNames.Add(name);
                         if (firstReason.Length == 0) { firstBad = name; firstReason = ReasonFor(ex); }
                     }
                 }
